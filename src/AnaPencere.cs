@@ -206,7 +206,7 @@ public partial class AnaPencere : Window
             // Full screen is left first so the dialog does not open over a borderless window.
             if (pencereTamEkranda)
                 TamEkranAyarla(false);
-            var baglan = new BaglantiPenceresi(ayar, ilk: false) { Owner = this };
+            var baglan = new BaglantiPenceresi(ayar, ilkAcilis: false) { Owner = this };
             if (baglan.ShowDialog() == true)
             {
                 // Keeps the old origin when the saved address cannot be normalised.

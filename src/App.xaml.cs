@@ -70,7 +70,9 @@ public partial class App : Application
         var ayar = Ayarlar.Yukle();
         if (!ayar.SunucuSecildi)
         {
-            var baglanti = new BaglantiPenceresi(ayar, ilk: true);
+            // The dialog is the only window yet; closing it must not end the program.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            var baglanti = new BaglantiPenceresi(ayar, ilkAcilis: true);
             if (baglanti.ShowDialog() != true)
             {
                 Shutdown();
