@@ -23,6 +23,7 @@ public partial class AnaPencere : Window
     CoreWebView2Environment? ortam;
     bool hataSayfasinda;       // hata ekranı gösteriliyor
     bool deneniyor;            // aynı anda iki deneme olmasın (otomatik + düğme)
+    int sonDeneme;             // a server change starts a newer attempt; older results are dropped
     bool pencereTamEkranda;    // bizim F11 toggle'ı
     bool secimAcik;            // Ctrl+Shift+S art arda basılınca üst üste pencere açılmasın
     // F11 girerken kaydedilen durum, çıkarken geri yüklenir.
@@ -94,10 +95,12 @@ public partial class AnaPencere : Window
     {
         // Can be reached before BaslatAsync finishes, for example from the system menu.
         if (web.CoreWebView2 is null) return;
+        int deneme = ++sonDeneme;
         deneniyor = true;
         try
         {
             var sonuc = await SunucuAdresi.DeneAsync(koken);
+            if (deneme != sonDeneme) return;
             if (sonuc.Basarili)
             {
                 // Yönlendirme sonrası kök değiştiyse bundan sonra o adres kullanılsın.
@@ -122,7 +125,7 @@ public partial class AnaPencere : Window
         }
         finally
         {
-            deneniyor = false;
+            if (deneme == sonDeneme) deneniyor = false;
         }
     }
 
