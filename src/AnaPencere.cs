@@ -18,7 +18,8 @@ public partial class AnaPencere : Window
     const int KomutSunucu = 16, KomutTamEkran = 32, KomutHakkinda = 48;
     const int WM_SYSCOMMAND = 0x0112;
 
-    readonly Ayarlar ayar;          private readonly Marka marka = Marka.Gecerli;
+    readonly Ayarlar ayar;
+    private readonly Marka marka = Marka.Gecerli;
     string koken;
     CoreWebView2Environment? ortam;
     bool hataSayfasinda;       // hata ekranı gösteriliyor
@@ -48,7 +49,8 @@ public partial class AnaPencere : Window
                 (KomutSunucu,    "Sunucuyu değiştir…\tCtrl+Shift+S"),
                 (KomutTamEkran,  "Tam ekran\tF11"),
                 (KomutHakkinda,  marka.Ad + " hakkında")
-            ); HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(PencereIletisi);
+            );
+            HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(PencereIletisi);
         };
 
         Loaded += async (_, _) => await BaslatAsync();
@@ -142,11 +144,10 @@ public partial class AnaPencere : Window
 
         // Cancellations and authentication prompts are not real outages, so they do not replace
         // the page.
-        bool iptalEdildi = !e.IsSuccess,
-             sahteIptal  = iptalEdildi && (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled
+        bool sahteIptal = !e.IsSuccess && (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled
                                            || e.WebErrorStatus == CoreWebView2WebErrorStatus.ValidAuthenticationCredentialsRequired
                                            || e.WebErrorStatus == CoreWebView2WebErrorStatus.ValidProxyAuthenticationRequired);
-        if (iptalEdildi && sahteIptal)
+        if (sahteIptal)
             return;
 
         string neden = serverError
@@ -186,14 +187,14 @@ public partial class AnaPencere : Window
         // cannot drive these commands.
         if (!hataSayfasinda)
             return;
-        string? malzeme;
-        try { malzeme = e.TryGetWebMessageAsString(); }
+        string? ileti;
+        try { ileti = e.TryGetWebMessageAsString(); }
         catch { return; }
 
         // The deneniyor flag stops a button press from overlapping an automatic retry.
-        if (malzeme == "yeniden" && !deneniyor)
+        if (ileti == "yeniden" && !deneniyor)
             await SunucuyaGitAsync();
-        else if (malzeme == "sunucu")
+        else if (ileti == "sunucu")
             SunucuyuDegistir();
     }
 
@@ -233,16 +234,16 @@ public partial class AnaPencere : Window
 
     void TusaBasildi(object sender, KeyEventArgs e)
     {
-        var k   = e.Key == Key.System ? e.SystemKey : e.Key;
-        var mod = Keyboard.Modifiers;
-        var cm  = mod == ModifierKeys.Control;
+        var k    = e.Key == Key.System ? e.SystemKey : e.Key;
+        var mod  = Keyboard.Modifiers;
+        var ctrl = mod == ModifierKeys.Control;
 
         if (k == Key.F11 && mod == ModifierKeys.None) TamEkranAyarla(!pencereTamEkranda);
         else if (k == Key.S && mod == (ModifierKeys.Control | ModifierKeys.Shift)) SunucuyuDegistir();
-        else if (cm && (k == Key.OemPlus || k == Key.Add)) Yakinlastir(+1);
-        else if (cm && (k == Key.OemMinus || k == Key.Subtract)) Yakinlastir(-1);
-        else if (cm && (k == Key.D0 || k == Key.NumPad0)) YakinlikAyarla(1);
-        else if (cm && k == Key.P && web.CoreWebView2 is { } c && !hataSayfasinda) c.ShowPrintUI();
+        else if (ctrl && (k == Key.OemPlus || k == Key.Add)) Yakinlastir(+1);
+        else if (ctrl && (k == Key.OemMinus || k == Key.Subtract)) Yakinlastir(-1);
+        else if (ctrl && (k == Key.D0 || k == Key.NumPad0)) YakinlikAyarla(1);
+        else if (ctrl && k == Key.P && web.CoreWebView2 is { } c && !hataSayfasinda) c.ShowPrintUI();
         else return;
         e.Handled = true;
     }
