@@ -36,8 +36,8 @@ internal sealed class AltPencere : Window
         Content   = web;
 
         // Requested sizes of 200 or less are ignored; a 150-wide request opens at 960.
-        Width  = ozellik?.HasSize == true && ozellik.Width  > 200 ? (int)ozellik.Width  : 960;
-        Height = ozellik?.HasSize == true && ozellik.Height > 200 ? (int)ozellik.Height : 760;
+        Width  = ozellik?.HasSize == true && ozellik.Width  > 200 ? ozellik.Width  : 960;
+        Height = ozellik?.HasSize == true && ozellik.Height > 200 ? ozellik.Height : 760;
 
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Owner = anaPencere;

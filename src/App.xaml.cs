@@ -31,12 +31,12 @@ public partial class App : Application
         var marka = Marka.Gecerli;
         RenkleriUygula(marka.Renk);
 
-        var mutex = "Local\\GALVOTEC." + marka.Kimlik + ".TekOrnek";
-        var sinyal = "Local\\GALVOTEC." + marka.Kimlik + ".OneGetir";
+        var mutexAdi = "Local\\GALVOTEC." + marka.Kimlik + ".TekOrnek";
+        var sinyalAdi = "Local\\GALVOTEC." + marka.Kimlik + ".OneGetir";
 
         // Initial ownership plus the created flag decides the single instance; the name is per
         // brand and per session.
-        tekOrnek = new Mutex(true, mutex, out bool ilk);
+        tekOrnek = new Mutex(true, mutexAdi, out bool ilk);
         if (!ilk)
         {
             // Zaten çalışan örneğe öne gelmesi için sinyal ver.
@@ -45,8 +45,8 @@ public partial class App : Application
                 // Lets the running copy bring itself to the front, which Windows otherwise blocks
                 // for a background process.
                 Yerel.AllowSetForegroundWindow(-1);
-                using var yol = EventWaitHandle.OpenExisting(sinyal);
-                yol.Set();
+                using var sinyal = EventWaitHandle.OpenExisting(sinyalAdi);
+                sinyal.Set();
             }
             catch { }
             // Any failure to signal is ignored; the second copy exits either way.
@@ -54,7 +54,7 @@ public partial class App : Application
             return;
         }
 
-        gosterSinyali = new EventWaitHandle(false, EventResetMode.AutoReset, sinyal);
+        gosterSinyali = new EventWaitHandle(false, EventResetMode.AutoReset, sinyalAdi);
         // WaitOne blocks, so it runs on a background thread that does not keep the process alive.
         new Thread(SinyalBekle) { IsBackground = true, Name = "OneGetirSinyali" }.Start();
 

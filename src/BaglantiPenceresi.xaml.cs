@@ -47,7 +47,7 @@ public partial class BaglantiPenceresi : Window
         vazgecDugmesi.Visibility = ilkAcilis ? Visibility.Collapsed : Visibility.Visible;
         if (!ilkAcilis) WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-        // Daha önce bağlanılmış hâlinde açılınca seçim o zaman sürdür.
+        // Daha önce bir sunucu seçildiyse pencere o seçimle açılır.
         switch (ayar.SunucuTuru)
         {
             case SunucuTuru.Yerel:

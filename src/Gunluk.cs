@@ -11,7 +11,7 @@ internal static class Gunluk
 {
     private static readonly object kilit = new();
 
-    public static void Yaz(Exception hata)
+    public static void Yaz(Exception? hata)
     {
         // A null exception is ignored rather than writing an empty entry.
         if (hata is null) return;

@@ -40,8 +40,8 @@ public sealed class Marka
                         ?? "0.0.0";
             // Index 0 is excluded, so a string starting with '+' is returned unchanged. Example:
             // "1.4.2+abc123" becomes "1.4.2".
-            var artı = bilgi.IndexOf('+');
-            return artı > 0 ? bilgi[..artı] : bilgi;
+            var arti = bilgi.IndexOf('+');
+            return arti > 0 ? bilgi[..arti] : bilgi;
         }
     }
 
@@ -78,18 +78,18 @@ public sealed class Marka
         using var akim = Assembly.GetExecutingAssembly().GetManifestResourceStream("marka.ico")!;
         var cozucu = new IconBitmapDecoder(akim, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
 
-        var en = cozucu.Frames[0];
+        var secilen = cozucu.Frames[0];
         foreach (var cerceve in cozucu.Frames)
         {
             // Example: frames 16, 32, 48, 256 and request 40 give 48; a request of 512 finds none
             // and keeps the first frame.
-            if (cerceve.PixelWidth >= boyut && (en.PixelWidth < boyut || cerceve.PixelWidth < en.PixelWidth))
-                en = cerceve;
+            if (cerceve.PixelWidth >= boyut && (secilen.PixelWidth < boyut || cerceve.PixelWidth < secilen.PixelWidth))
+                secilen = cerceve;
         }
 
         // Frozen so the image can be used from other threads and cached by WPF.
-        en.Freeze();
-        return en;
+        secilen.Freeze();
+        return secilen;
     }
 
     /// <summary>Gömülü bir metin kaynağını okur.</summary>
